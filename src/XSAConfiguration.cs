@@ -11,7 +11,6 @@ namespace Xsa.InstConfiguration
     using System.Security.Principal;
     using System.Xml;
     using System.Xml.Linq;
-    using Keysight.SA.Ccl.Extensions;
     using Keysight.SA.InstConfInterfaces;
 
     // Top-level persisted configuration information
@@ -682,11 +681,11 @@ namespace Xsa.InstConfiguration
                 else
                 {
                     XsaHostId hostId = new XsaHostId(true, "", "", "");
-                    if (hostId.ParseModelNum(systemElement, debugContext, silent: false))
+                    if (hostId.ParseModelNum(systemElement, debugContext))
                     {
                         if (!string.IsNullOrEmpty(hostId.ModelNumber))
                         {
-                            hostId.ParseSerNum(systemElement, debugContext, silent: false);
+                            hostId.ParseSerNum(systemElement, debugContext);
                             _defaultModularModSerNum.Copy(hostId);
                         }
                         _modelSerNum.Copy(_defaultModularModSerNum);
@@ -712,7 +711,7 @@ namespace Xsa.InstConfiguration
             else
             {
                 XsaHostId hostId = new XsaHostId(true, "", "", "");
-                if (hostId.ParseModelNum(systemElement, debugContext, silent: false))
+                if (hostId.ParseModelNum(systemElement, debugContext))
                 {
                     if (_ssHostId.ModelNumber != hostId.ModelNumber)
                     {

@@ -9,7 +9,6 @@ namespace Xsa.InstConfiguration
     using System.Xml;
     using System.Xml.Linq;
     using System.Xml.XPath;
-    using Keysight.SA.Ccl.Extensions;
     using Keysight.SA.InstConfInterfaces;
     
     internal partial class XsaConfiguration : IxSAConfiguration, IxSAHostID

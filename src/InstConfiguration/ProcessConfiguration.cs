@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Keysight.SA.InstConfInterfaces;
-using Common;
 using System.IO;
 
 namespace Xsa.InstConfiguration

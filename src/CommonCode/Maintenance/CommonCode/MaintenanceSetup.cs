@@ -1,3 +1,5 @@
+using Keysight.SA.Ccl;
+
 namespace Xsa.InstConfiguration
 {
     internal static class MaintenanceSetup

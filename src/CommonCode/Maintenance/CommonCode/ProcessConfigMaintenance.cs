@@ -71,7 +71,7 @@ internal class ProcessConfigMaintenance : IProcessConfigMaintenance, IxSAProcess
         public int HiSLIPDeviceNumber {
             get {
                 if (XsaConfiguration.Instance.UseSlotBasedPorts) {
-                    ProcessPorts procPorts = XsaConfiguration.Instance
+                    IPorts procPorts = XsaConfiguration.Instance
                         .GetPortsFromTable(ChassisNumber, SlotNumber);
                     return procPorts.HiSLIPDeviceNumber;
                 }
@@ -127,7 +127,7 @@ internal class ProcessConfigMaintenance : IProcessConfigMaintenance, IxSAProcess
         public int PhysicsServerPort {
             get {
                 if (XsaConfiguration.Instance.UseSlotBasedPorts) {
-                    ProcessPorts procPorts = XsaConfiguration.Instance
+                    IPorts procPorts = XsaConfiguration.Instance
                         .GetPortsFromTable(ChassisNumber, SlotNumber);
                     return procPorts.PhysicsServerPort;
                 }
@@ -146,7 +146,7 @@ internal class ProcessConfigMaintenance : IProcessConfigMaintenance, IxSAProcess
         public int SocketPort {
             get {
                 if (XsaConfiguration.Instance.UseSlotBasedPorts) {
-                    ProcessPorts procPorts = XsaConfiguration.Instance
+                    IPorts procPorts = XsaConfiguration.Instance
                         .GetPortsFromTable(ChassisNumber, SlotNumber);
                     return procPorts.SocketPort;
                 }
@@ -165,7 +165,7 @@ internal class ProcessConfigMaintenance : IProcessConfigMaintenance, IxSAProcess
         public int TelnetPort {
             get {
                 if (XsaConfiguration.Instance.UseSlotBasedPorts) {
-                    ProcessPorts procPorts = XsaConfiguration.Instance
+                    IPorts procPorts = XsaConfiguration.Instance
                         .GetPortsFromTable(ChassisNumber, SlotNumber);
                     return procPorts.TelnetPort;
                 }

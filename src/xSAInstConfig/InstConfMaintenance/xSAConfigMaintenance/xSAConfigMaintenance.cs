@@ -391,7 +391,7 @@ namespace Xsa.InstConfiguration
         /// <param name="configName">The name to give the new process configuration</param>
         public bool AddConfig(string configName)
         {
-            return Instance.AddConfig(configName, null);
+            return Instance.AddConfig(configName, (ProductFamilyEnum?)null);
         }
 
         public SortedDictionary<string, IProcessConfigMaintenance> Configs

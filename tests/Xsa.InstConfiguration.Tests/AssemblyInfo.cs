@@ -1,0 +1,4 @@
+using Xunit;
+
+// The library keeps singletons and statics: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
