@@ -393,7 +393,7 @@ namespace Xsa.InstConfiguration
                 {
                     CheckDefaultConfigEnabled();
                 }
-                else
+                else if (!success)
                 {
                     // Something wasn't valid, so create everything
                     ResetConfigurationInfo();

@@ -37,7 +37,7 @@ namespace Keysight.SA.InstConfInterfaces
             Add("H90XA", "H90XA", ProductFamilyEnum.Handheld).MultiInstance = true;
             Product chassis = Add("M90XA", "X-Host", ProductFamilyEnum.FSx);
             chassis.MultiInstance = chassis.MutableName = true;
-            Add("PCSERNO", "PC", ProductFamilyEnum.ORACLE).MutableName = true;
+            Add("PCSERNO", "PC", ProductFamilyEnum.FSX_NoHW).MutableName = true;
         }
 
         private static Product Add(string modelNumber, string modelName, ProductFamilyEnum family)
