@@ -1309,6 +1309,7 @@ namespace Xsa.InstConfiguration
             {
                 ResetConfigurationInfo();
                 CreateDefaultConfig();
+                _currentFamily = _defaultFamilyName;
                 _isDirty = true;
             }
         }

@@ -739,6 +739,10 @@ namespace Xsa.InstConfiguration
             lock(_stateLock)
             {
                 _configs.Add(config.ConfigurationName, config);
+                if (!_familyConfigs.ContainsKey(config.ProductFamily))
+                {
+                    this.CreateDefaultFamilyConfig(config.ProductFamily);
+                }
                 if (config.HWStatus != HWStatusEnum.NotInstalled)
                 {
                     int key = this.GetPortsTableKey(config.ChassisNumber, config.SlotNumber);

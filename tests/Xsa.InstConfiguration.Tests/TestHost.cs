@@ -14,10 +14,13 @@ using Xsa.InstConfiguration;
 /// </summary>
 internal sealed class TestHost : IDisposable
 {
-    internal static readonly string SettingsFolder =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Keysight", "Instrument");
+    private static readonly string HomeKeysight =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Keysight");
+
+    internal static readonly string SettingsFolder = Path.Combine(HomeKeysight, "Instrument");
 
     private readonly HashSet<string> _settingsBefore;
+    private readonly bool _homeKeysightExisted = Directory.Exists(HomeKeysight);
 
     internal string Folder { get; }
 
@@ -65,6 +68,11 @@ internal sealed class TestHost : IDisposable
         InstConfigStaticResetter.Reset();
         Program("0", "0");
         Directory.Delete(Folder, true);
+        if (!_homeKeysightExisted && Directory.Exists(HomeKeysight))
+        {
+            Directory.Delete(HomeKeysight, true);
+            return;
+        }
         foreach (string file in SettingsFiles().Where(f => !_settingsBefore.Contains(f)))
         {
             File.Delete(file);
