@@ -5,6 +5,7 @@ using System.Linq;
 using Keysight.SA.Ccl;
 using Keysight.SA.Ccl.ConfigFile;
 using Keysight.SA.InstConfInterfaces;
+using Microsoft.Win32;
 using Xsa.InstConfiguration;
 
 /// <summary>
@@ -22,6 +23,10 @@ internal sealed class TestHost : IDisposable
     private readonly HashSet<string> _settingsBefore;
     private readonly bool _homeKeysightExisted = Directory.Exists(HomeKeysight);
 
+    private static readonly RegistryKey[] Hives = { Registry.LocalMachine, Registry.CurrentUser };
+    private static readonly string[] CompanyKeys = { @"SOFTWARE\Keysight", @"SOFTWARE\Agilent" };
+    private readonly List<KeyValuePair<RegistryKey, string>> _newKeys = new List<KeyValuePair<RegistryKey, string>>();
+
     internal string Folder { get; }
 
     internal TestHost(string model, string serial)
@@ -31,6 +36,22 @@ internal sealed class TestHost : IDisposable
         Folder = Path.Combine(Path.GetTempPath(), "xsa-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
         _settingsBefore = new HashSet<string>(SettingsFiles());
+        foreach (RegistryKey hive in Hives)
+        {
+            foreach (string key in CompanyKeys.Where(k => hive.OpenSubKey(k) == null))
+            {
+                _newKeys.Add(new KeyValuePair<RegistryKey, string>(hive, key));
+            }
+        }
+    }
+
+    /// <summary>Writes a registry value under HKLM (or the given hive), removed again afterwards.</summary>
+    internal static void SetRegistry(string subkey, string name, object value, RegistryKey hive = null)
+    {
+        using (RegistryKey key = (hive ?? Registry.LocalMachine).CreateSubKey(subkey))
+        {
+            key.SetValue(name, value);
+        }
     }
 
     /// <summary>Programs the instrument's identity, as the factory would.</summary>
@@ -68,6 +89,10 @@ internal sealed class TestHost : IDisposable
         InstConfigStaticResetter.Reset();
         Program("0", "0");
         Directory.Delete(Folder, true);
+        foreach (KeyValuePair<RegistryKey, string> key in _newKeys)
+        {
+            key.Key.DeleteSubKeyTree(key.Value, false);
+        }
         if (!_homeKeysightExisted && Directory.Exists(HomeKeysight))
         {
             Directory.Delete(HomeKeysight, true);

@@ -1270,6 +1270,8 @@ namespace Xsa.InstConfiguration
             {
                 if (RegDataType != RegistryValueKind.MultiString)
                     ReadWriteConfig.SetSetting(subkey.ToString(), name, regValue.ToString(), productFamily);
+                else if (name.Equals(ValueNames.Options))
+                    ReadWriteConfig.SetOptionList(regValue as string[], productFamily);
                 else
                     ReadWriteConfig.SetApplicationList(regValue as string[], productFamily);
             }
