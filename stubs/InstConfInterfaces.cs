@@ -59,6 +59,7 @@ namespace Keysight.SA.InstConfInterfaces
 
     public interface IxSAFamilyConfiguration : IxSAHostID
     {
+        string HostId { get; }
         string ModelNumber { get; }
         string SerialNumber { get; }
         ProductFamilyEnum ProductFamily { get; }

@@ -12,7 +12,7 @@ namespace Keysight.SA.InstConfInterfaces
 
         private class Product
         {
-            public string ModelNumber, ModelName, Description;
+            public string ModelNumber, ModelName;
             public ProductFamilyEnum Family;
             public bool MultiInstance, ModuleHostId, MutableName;
         }
@@ -37,12 +37,12 @@ namespace Keysight.SA.InstConfInterfaces
             Add("H90XA", "H90XA", ProductFamilyEnum.Handheld).MultiInstance = true;
             Product chassis = Add("M90XA", "X-Host", ProductFamilyEnum.FSx);
             chassis.MultiInstance = chassis.MutableName = true;
-            Add("PCSERNO", "PC", ProductFamilyEnum.FSX_NoHW).MutableName = true;
+            Add("PCSERNO", "PC", ProductFamilyEnum.FSX_NoHW);
         }
 
         private static Product Add(string modelNumber, string modelName, ProductFamilyEnum family)
         {
-            var product = new Product { ModelNumber = modelNumber, ModelName = modelName, Description = modelName, Family = family };
+            var product = new Product { ModelNumber = modelNumber, ModelName = modelName, Family = family };
             Products.Add(product);
             return product;
         }
@@ -74,7 +74,6 @@ namespace Keysight.SA.InstConfInterfaces
         {
             Product old = ByNumber(modelNumber);
             Product product = Add(modelNumber, modelName, (ProductFamilyEnum)Enum.Parse(typeof(ProductFamilyEnum), family, true));
-            product.Description = description;
             if (old != null)
             {
                 product.MultiInstance = old.MultiInstance;

@@ -34,7 +34,7 @@ namespace Keysight.SA.Ccl.Pal
             return IsValid(key);
         }
 
-        internal static string Read(SecureStorageFieldKey key)
+        private static string Read(SecureStorageFieldKey key)
         {
             string value;
             return Fields.TryGetValue(key, out value) ? value : "0";
