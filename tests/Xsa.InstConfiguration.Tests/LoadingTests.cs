@@ -85,8 +85,7 @@ public class LoadingTests
     {
         using (var host = new TestHost("PCSERNO", "US00000001"))
         {
-            host.Write("xSAInstConfig.xml",
-                "<xSAConfiguration ModelNum='M9290A' SerNum='MY12345678' ModSerNumSrc='Config' DefaultConfig='Cxa' />" +
+            host.WriteModuleHostFile("Cxa",
                 "<xSAProcessConfiguration ConfigName='Cxa' ProdFamily='CXA_x' ModelNum='M9290A' SerNum='MY12345678' />" +
                 "<xSAProcessConfiguration ConfigName='Vxt' ProdFamily='VXT' SocketPort='5125' TelnetPort='5123' HiSlipDev='1' ModelNum='M9420A' SerNum='MY87654321' />");
 

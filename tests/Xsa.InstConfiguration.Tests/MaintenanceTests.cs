@@ -94,8 +94,7 @@ public class MaintenanceTests
     {
         using (var host = new TestHost("PCSERNO", "US00000001"))
         {
-            host.Write("xSAInstConfig.xml",
-                "<xSAConfiguration ModelNum='M9290A' SerNum='MY12345678' ModSerNumSrc='Config' DefaultConfig='One' />" +
+            host.WriteModuleHostFile("One",
                 "<xSAProcessConfiguration ConfigName='One' ProdFamily='CXA_x' ModelNum='M9290A' SerNum='MY00000001' />" +
                 "<xSAProcessConfiguration ConfigName='Two' ProdFamily='CXA_x' Enabled='False' TelnetPort='5023' ModelNum='M9290A' SerNum='MY00000002' />");
             xSAConfigTest config = Open(host);
@@ -110,8 +109,7 @@ public class MaintenanceTests
     {
         using (var host = new TestHost("PCSERNO", "US00000001"))
         {
-            host.Write("xSAInstConfig.xml",
-                "<xSAConfiguration ModelNum='M9290A' SerNum='MY12345678' ModSerNumSrc='Config' DefaultConfig='One' />" +
+            host.WriteModuleHostFile("One",
                 "<xSAProcessConfiguration ConfigName='One' ProdFamily='CXA_x' ChassisNumber='1' SlotNumber='2' ModelNum='M9290A' SerNum='MY00000001' />" +
                 "<xSAProcessConfiguration ConfigName='Two' ProdFamily='CXA_x' ChassisNumber='1' SlotNumber='7' SocketPort='6000' ModelNum='M9290A' SerNum='MY00000002' />");
             string mimo = Path.Combine(host.Load().GetConfigFileFolder(), "MimoConfig.xml");

@@ -229,8 +229,7 @@ public class SettingsTests
         }
         using (var host = new TestHost("PCSERNO", "US00000001"))
         {
-            host.Write("xSAInstConfig.xml",
-                "<xSAConfiguration ModelNum='M9290A' SerNum='MY12345678' ModSerNumSrc='Config' DefaultConfig='Cxa' />" +
+            host.WriteModuleHostFile("Cxa",
                 "<xSAProcessConfiguration ConfigName='Cxa' ProdFamily='CXA_x' ModelNum='M9290A' SerNum='MY12345678' />");
             host.Load();
             Assert.Equal(ProductFamilyEnum.CXA_x, RegAndConfigHelper.GetProductFamily());

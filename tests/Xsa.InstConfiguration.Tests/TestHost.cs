@@ -74,6 +74,14 @@ internal sealed class TestHost : IDisposable
         File.WriteAllText(PathOf(filename), "<item><name>XSeriesConfiguration</name>" + xml + "</item>");
     }
 
+    /// <summary>Writes a PC host's file: a CXA-m host whose process configurations hold the module host IDs.</summary>
+    internal void WriteModuleHostFile(string defaultConfig, string processConfigs)
+    {
+        Write(XsaConfigConstants.DefaultInstrumentFilename, string.Format(
+            "<xSAConfiguration ModelNum='M9290A' SerNum='MY12345678' ModSerNumSrc='Config' DefaultConfig='{0}' />", defaultConfig)
+            + processConfigs);
+    }
+
     internal IxSAConfiguration Load(string filename = XsaConfigConstants.DefaultInstrumentFilename)
     {
         return xSAConfigMaintenance.CreateInstance("", PathOf(filename));
