@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Keysight.SA.InstConfInterfaces;
 using Microsoft.Win32;
 using Xsa.InstConfiguration;
@@ -69,6 +70,60 @@ public class SettingsTests
     }
 
     [Fact]
+    public void SettingsFileThatFailedToLoadIsLoadedAgainOnTheNextCall()
+    {
+        using (new TestHost("0", "0"))
+        {
+            Directory.CreateDirectory(TestHost.SettingsFolder);
+            string file = Path.Combine(TestHost.SettingsFolder, "EXA.config");
+            File.WriteAllText(file, "<configuration><xRoot><add key='A' value='1' /><add key='A' value='2' /></xRoot></configuration>");
+            string value;
+            Assert.Throws<ArgumentException>(() => ReadWriteConfig.TryGetSetting("xRoot", "A", out value, Exa));
+
+            File.WriteAllText(file, "<configuration><xRoot><add key='A' value='1' /></xRoot></configuration>");
+            Assert.Equal("1", Setting<string>("xRoot", "A"));
+            ReadWriteConfig.SetSetting("xRoot", "B", "2", Exa);
+            Assert.Equal("2", Setting<string>("xRoot", "B"));
+        }
+    }
+
+    [Fact]
+    public void SettingsAreReadAndWrittenFromSeveralThreadsAtOnce()
+    {
+        using (new TestHost("0", "0"))
+        {
+            for (int round = 0; round < 10; round++)
+            {
+                InstConfigStaticResetter.Reset();
+                string expected = round.ToString();
+                var results = new string[8];
+                var start = new Barrier(results.Length);
+                Thread[] threads = Enumerable.Range(0, results.Length).Select(i => new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    try
+                    {
+                        string value;
+                        ReadWriteConfig.SetSetting("xRoot", "Key" + i, expected, Exa);
+                        ReadWriteConfig.TryGetSetting("xRoot", "Key" + i, out value, Exa);
+                        results[i] = value;
+                    }
+                    catch (Exception e)
+                    {
+                        results[i] = e.GetType().Name;
+                    }
+                })).ToArray();
+                Array.ForEach(threads, t => t.Start());
+                Array.ForEach(threads, t => t.Join());
+
+                Assert.All(results, r => Assert.Equal(expected, r));
+                InstConfigStaticResetter.Reset();
+                Assert.All(Enumerable.Range(0, results.Length), i => Assert.Equal(expected, Setting<string>("xRoot", "Key" + i)));
+            }
+        }
+    }
+
+    [Fact]
     public void DeleteFilesAndDisableWritesRemovesTheFilesForGood()
     {
         using (new TestHost("0", "0"))
@@ -125,13 +180,14 @@ public class SettingsTests
             TestHost.SetRegistry(@"SOFTWARE\Agilent\Tools\Cal", "Path", "agilent");
             TestHost.SetRegistry(@"SOFTWARE\Keysight\Tools", "Path", "keysight");
             TestHost.SetRegistry(@"SOFTWARE\Keysight\Tools\Unit", "Path", "unit");
+            TestHost.SetRegistry(@"SOFTWARE\Agilent\SA\Applications\Old", "Version", "1.0");
 
             string version, path;
             string[] names;
             Assert.True(RegHelper.TryGetSubKeyValue(RegistryKeys.Applications, "Version", "EDGEGSM", out version, ""));
             Assert.Equal("2.1", version);
             Assert.True(RegHelper.TryGetSubKeyNames(RegistryKeys.Applications, out names));
-            Assert.Contains("EDGEGSM", names, StringComparer.OrdinalIgnoreCase);
+            Assert.Equal(new[] { "edgegsm" }, names.Select(n => n.ToLowerInvariant()));
             Assert.True(RegHelper.TryGetSoftwareSubKeyValue("Path", out path, "Tools"));
             Assert.Equal("keysight", path);
             Assert.True(RegHelper.TryGetSoftwareSubKeyValue("Path", out path, @"Tools\Cal"));

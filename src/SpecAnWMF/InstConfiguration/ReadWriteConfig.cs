@@ -29,6 +29,7 @@ namespace Xsa.InstConfiguration
         private static string _configFileBak;
         private static ConfigData _configData;
         private static Dictionary<string, string> _reg2Config;
+        [ThreadStatic]
         private static bool _initializeInProcess = false;
         private static bool _disableFileWrites = false;
 
@@ -94,80 +95,91 @@ namespace Xsa.InstConfiguration
                 // mark that Initialize() is in process
                 _initializeInProcess = true;
 
-                // set so if someone else calls us we don't do the same work
-                _currentProdFamily = prodFamily;
-
-                List<string> fileLocations = new List<string>();
-
-                // when checking to see if our Instrument folder exists we
-                // need to consider the fact that our xsaWatchDog EXE runs
-                // under LocalService and will not have access to either the
-                // Personal/MyDocuments folder or drive D
-                string basePath =
-                    Directory.Exists(@"E:\AlignDataStorage") ?
-                    @"D:\" :
-                    Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-
-                CreateFolderSearchPath(fileLocations, basePath);
-
-                foreach (string path in fileLocations)
+                try
                 {
-                    // try to read the config data XML from the file
-                    _configFile = Path.Combine(path, GetProductFamilyFilename(prodFamily));
-                    _configFileBak = _configFile + ".bak";
+                    // set so if someone else calls us we don't do the same work
+                    _currentProdFamily = prodFamily;
 
-                    if (File.Exists(_configFile))
+                    List<string> fileLocations = new List<string>();
+
+                    // when checking to see if our Instrument folder exists we
+                    // need to consider the fact that our xsaWatchDog EXE runs
+                    // under LocalService and will not have access to either the
+                    // Personal/MyDocuments folder or drive D
+                    string basePath =
+                        Directory.Exists(@"E:\AlignDataStorage") ?
+                        @"D:\" :
+                        Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+
+                    CreateFolderSearchPath(fileLocations, basePath);
+
+                    foreach (string path in fileLocations)
                     {
-                        break;
+                        // try to read the config data XML from the file
+                        _configFile = Path.Combine(path, GetProductFamilyFilename(prodFamily));
+                        _configFileBak = _configFile + ".bak";
+
+                        if (File.Exists(_configFile))
+                        {
+                            break;
+                        }
+                        if (File.Exists(_configFileBak))
+                        {
+                            break;
+                        }
                     }
-                    if (File.Exists(_configFileBak))
+
+                    _configData = new ConfigData();
+
+                    _reg2Config = new Dictionary<string, string>();
+                    _reg2Config.Add("Applications", WellKnownSections.xRoot);
+
+                    if (GetExeName().Equals(LaunchxSA, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        break;
+                        CheckIfFactoryRestore();
                     }
-                }
 
-                _configData = new ConfigData();
-
-                _reg2Config = new Dictionary<string, string>();
-                _reg2Config.Add("Applications", WellKnownSections.xRoot);
-
-                if (GetExeName().Equals(LaunchxSA, StringComparison.InvariantCultureIgnoreCase))
-                {
-                    CheckIfFactoryRestore();
-                }
-
-                bool success = ReadConfigFile(_configFile);
-
-                if (success)
-                {
-                    FlushBackup();
-                }
-                else
-                {
-                    success = ReadConfigFile(_configFileBak);
+                    bool success = ReadConfigFile(_configFile);
 
                     if (success)
                     {
-                        Flush(); // put the data into the primary file
+                        FlushBackup();
+                    }
+                    else
+                    {
+                        success = ReadConfigFile(_configFileBak);
+
+                        if (success)
+                        {
+                            Flush(); // put the data into the primary file
+                        }
+                    }
+
+                    if (success)
+                    {
+                        Trace.WriteLineIf(RegAndConfigHelper.DebugSwitch.TraceInfo, "reading instrument config file sections '" + _configFile + "'", RegAndConfigHelper.DebugSwitch.DisplayName);
+                        ReadAllSections();
+                    }
+                    else
+                    {
+                        Debug.WriteLine("Instrument config file(s) not found or corrupt, rebuilding");
+
+                        CreateConfigContent();
+                        Flush();
+                        FlushBackup();
                     }
                 }
-
-                if (success)
+                catch
                 {
-                    Trace.WriteLineIf(RegAndConfigHelper.DebugSwitch.TraceInfo, "reading instrument config file sections '" + _configFile + "'", RegAndConfigHelper.DebugSwitch.DisplayName);
-                    ReadAllSections();
+                    // not loaded, the next call reads the file again
+                    _currentProdFamily = null;
+                    throw;
                 }
-                else
+                finally
                 {
-                    Debug.WriteLine("Instrument config file(s) not found or corrupt, rebuilding");
-
-                    CreateConfigContent();
-                    Flush();
-                    FlushBackup();
+                    // finished with the initialization
+                    _initializeInProcess = false;
                 }
-
-                // finished with the initialization
-                _initializeInProcess = false;
             }
         }
 
@@ -395,18 +407,22 @@ namespace Xsa.InstConfiguration
                 return String.Empty;
             }
 
-            Initialize(prodFamily);
-
-            string res = String.Empty;
-
-            Dictionary<string, string> e = GetDictionary(sec);
-
-            if ((e != null) && (e.ContainsKey(key)))
+            // keep other threads' sets out while reading
+            lock (_initializeLock)
             {
-                res = e[key];
-            }
+                Initialize(prodFamily);
 
-            return res;
+                string res = String.Empty;
+
+                Dictionary<string, string> e = GetDictionary(sec);
+
+                if ((e != null) && (e.ContainsKey(key)))
+                {
+                    res = e[key];
+                }
+
+                return res;
+            }
         }
 
         // Read/Write string, int, bool, double, string[] settings in the config file. Data types other than in this list
@@ -499,50 +515,54 @@ namespace Xsa.InstConfiguration
                 return;
             }
 
-            Initialize(prodFamily);
-
-            string actualSection = sec;
-            if (_reg2Config.ContainsKey(sec))
+            // keep other threads out while changing and saving the shared data
+            lock (_initializeLock)
             {
-                actualSection = _reg2Config[sec];
-            }
+                Initialize(prodFamily);
 
-            var elements =
-                from sectionNodes in _elements.Elements(actualSection)
-                from addNodes in sectionNodes.Elements("add")
-                select new { addNodes, entryNode = addNodes };
-
-            var filtered = elements
-              .Where(e => e.entryNode.Attribute("key").Value == key)
-              .Select(e => e.entryNode);
-
-            if (!filtered.Any())
-            {
-                if (!_configData.ContainsKey(actualSection))
+                string actualSection = sec;
+                if (_reg2Config.ContainsKey(sec))
                 {
-                    // create a fake empty local section to satify internal structure
-                    _configData.Add(actualSection, new Dictionary<string, string>());
-
-                    // then create the actual XML data if missing
-                    _elements.Add(new XElement(actualSection, ""));
+                    actualSection = _reg2Config[sec];
                 }
 
-                // create a new key and value as it was missing
-                _configData[actualSection].Add(key, val);
+                var elements =
+                    from sectionNodes in _elements.Elements(actualSection)
+                    from addNodes in sectionNodes.Elements("add")
+                    select new { addNodes, entryNode = addNodes };
 
-                XElement xSec = _elements.Element(actualSection);
-                xSec.Add(new XElement("add",
-                    new XAttribute("key", key), new XAttribute("value", val)));
+                var filtered = elements
+                  .Where(e => e.entryNode.Attribute("key").Value == key)
+                  .Select(e => e.entryNode);
+
+                if (!filtered.Any())
+                {
+                    if (!_configData.ContainsKey(actualSection))
+                    {
+                        // create a fake empty local section to satify internal structure
+                        _configData.Add(actualSection, new Dictionary<string, string>());
+
+                        // then create the actual XML data if missing
+                        _elements.Add(new XElement(actualSection, ""));
+                    }
+
+                    // create a new key and value as it was missing
+                    _configData[actualSection].Add(key, val);
+
+                    XElement xSec = _elements.Element(actualSection);
+                    xSec.Add(new XElement("add",
+                        new XAttribute("key", key), new XAttribute("value", val)));
+                }
+                else
+                {
+                    XElement first = filtered.First();
+                    first.Attribute("value").Value = val;
+
+                    SetDictionary(actualSection);
+                }
+
+                Flush();
             }
-            else
-            {
-                XElement first = filtered.First();
-                first.Attribute("value").Value = val;
-
-                SetDictionary(actualSection);
-            }
-
-            Flush();
         }
 
         public static void SetSetting(string sec, string key, int val)

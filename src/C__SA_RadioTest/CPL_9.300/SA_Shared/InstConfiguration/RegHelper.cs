@@ -1124,6 +1124,7 @@ namespace Xsa.InstConfiguration
                             {
                                 keys = rk.GetSubKeyNames();
                                 found = true;
+                                break;
                             }
                         }
                     }
