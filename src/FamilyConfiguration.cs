@@ -49,7 +49,7 @@ namespace Xsa.InstConfiguration
 
         private bool _isDirty = true;
 
-        private XsaHostId _defaultModularModSerNum = new XsaHostId(true, "M9290A", "NA00000000", "CXA-m");
+        private XsaHostId _defaultModularModSerNum = new XsaHostId(true, "M9290A", XsaConfigConstants.NotApplicableSerialNumber, "CXA-m");
 
         #endregion
 
@@ -123,7 +123,7 @@ namespace Xsa.InstConfiguration
             string defaultModel = ProductNames.GetProductFamilyDefaultModelNumber(productFamily, RegAndConfigHelper.OnProductNameValueAccessError);
             _hostId = new XsaHostId(true,
                                     defaultModel,
-                                    "NA00000000",
+                                    XsaConfigConstants.NotApplicableSerialNumber,
                                     ProductNames.GetModelNameFromModelNumber(defaultModel, RegAndConfigHelper.OnProductNameValueAccessError));
             _useHIDSerNumber = false;
             _usesSerialNumber = true;
@@ -501,7 +501,7 @@ namespace Xsa.InstConfiguration
                         }
                     }
 
-                    if (value.Equals("<Default>"))
+                    if (value.Equals(XsaConfigConstants.DefaultStandaloneAppName))
                     {
                         value = (_standaloneApp) ? "X-App" : "X-Host";
                     }

@@ -38,17 +38,17 @@ namespace Xsa.InstConfiguration
         static FileMap()
         {
             //The HostId support needs the version set to 1 since defaults were missing
-            MinimumVersionTable.Add(FileSectionKey.SystemKey, 0);
-            MinimumVersionTable.Add(new FileSectionKey(ProductFamilyEnum.PXA), 1);
-            MinimumVersionTable.Add(new FileSectionKey(ProductFamilyEnum.EXA), 1);
-            MinimumVersionTable.Add(new FileSectionKey(ProductFamilyEnum.MXA), 1);
+            MinimumVersionTable.Add(FileSectionKey.SystemKey, XsaConfigConstants.Ver_SingleFile);
+            MinimumVersionTable.Add(new FileSectionKey(ProductFamilyEnum.PXA), XsaConfigConstants.Ver_ByFamily);
+            MinimumVersionTable.Add(new FileSectionKey(ProductFamilyEnum.EXA), XsaConfigConstants.Ver_ByFamily);
+            MinimumVersionTable.Add(new FileSectionKey(ProductFamilyEnum.MXA), XsaConfigConstants.Ver_ByFamily);
 
             foreach (ProductFamilyEnum family in Enum.GetValues(typeof(ProductFamilyEnum)))
             {
                 FileSectionKey sectionKey = new FileSectionKey(family);
                 if (!MinimumVersionTable.ContainsKey(sectionKey))
                 {
-                    MinimumVersionTable.Add(sectionKey, 0);
+                    MinimumVersionTable.Add(sectionKey, XsaConfigConstants.Ver_SingleFile);
                 }
 
                 SupportedConfigFilePrefixes.Add(family, GetProductFamilyPrefix(family));
@@ -319,9 +319,9 @@ namespace Xsa.InstConfiguration
                         Path.Combine(Folder, this.MakeFamilyFilename(
                             systemFile.Filename, sectionKey.ProductFamily))))
                 {
-                    if (MinimumVersionTable[sectionKey] < 1)
+                    if (MinimumVersionTable[sectionKey] < XsaConfigConstants.Ver_ByFamily)
                     {
-                        MinimumVersionTable[sectionKey] = 1;
+                        MinimumVersionTable[sectionKey] = XsaConfigConstants.Ver_ByFamily;
                     }
                 }
 
@@ -332,9 +332,9 @@ namespace Xsa.InstConfiguration
             {
                 // can only fix this if it was processed from a "new" file (not system)
                 if (!fileEntry.SectionList.ContainsKey(FileSectionKey.SystemKey) &&
-                    fileEntry.Version < 1)
+                    fileEntry.Version < XsaConfigConstants.Ver_ByFamily)
                 {
-                    fileEntry.Version = 1;
+                    fileEntry.Version = XsaConfigConstants.Ver_ByFamily;
                 }
             }
 

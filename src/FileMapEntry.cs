@@ -265,7 +265,7 @@ namespace Xsa.InstConfiguration
         /// <param name="configDoc">Configuration XML document to use.</param>
         /// <param name="debugContext">Context (section or other info) for context of this file being loaded.</param>
         /// <param name="defaultVersion">Version to use if none is specified in the XML file. Typically when this method is initially called, this should be 0 so that later "set" operations can increase the version from its original state.</param>
-        internal void ParseFileAttributes(XmlDocument configDoc, string debugContext, int defaultVersion = 0)
+        internal void ParseFileAttributes(XmlDocument configDoc, string debugContext, int defaultVersion = XsaConfigConstants.Ver_SingleFile)
         {
             int version = defaultVersion;
             

@@ -11,8 +11,8 @@ namespace Xsa.InstConfiguration
     {
         static private bool _staticsInitialized = false;
         static private string _defaultPhysicsPath = null;
-        static private int _defaultTelnetPort = 5023;
-        static private int _defaultSocketPort = 5025;
+        static private int _defaultTelnetPort = XsaConfigConstants.DefaultTelnetPort;
+        static private int _defaultSocketPort = XsaConfigConstants.DefaultSocketPort;
 
         internal const string Node_ProcessConfig = "xSAProcessConfiguration";
         private const string TokenKey_ConfigName = "ConfigName";
@@ -140,8 +140,8 @@ namespace Xsa.InstConfiguration
             }
             else
             {
-                _telnetPort = 5023;
-                _socketPort = 5025;
+                _telnetPort = XsaConfigConstants.DefaultTelnetPort;
+                _socketPort = XsaConfigConstants.DefaultSocketPort;
 
                 if (!string.IsNullOrEmpty(prodFamily))
                 {
@@ -211,7 +211,7 @@ namespace Xsa.InstConfiguration
             string displayName = string.Empty;
             if (!XmlParseUtil.TryGetStringValue(attr, true, out displayName))
             {        // not sure how to handle this for SingleInstance
-                displayName = (configName == "SingleInstance") ? string.Empty : configName;
+                displayName = (configName == XsaConfigConstants.SingleInstanceConfigName) ? string.Empty : configName;
             }
 
             attr = processElement.Attributes[TokenKey_ProductFamily];
@@ -223,7 +223,7 @@ namespace Xsa.InstConfiguration
                 if (XsaConfiguration.Instance.FamilyConfigs.ContainsKey(prodFamilyEnum))
                     modSerNumSrc = XsaConfiguration.Instance.FamilyConfigs[prodFamilyEnum].ModelSerialNumberSource;
 
-                xSAProcessConfiguration = prodFamilyEnum == (ProductFamilyEnum)10
+                xSAProcessConfiguration = prodFamilyEnum == ProductFamilyEnum.VXT
                     ? new ProcessConfiguration(configName, displayName, isStandalone, modSerNumSrc, prodFamilyEnum)
                     : new ProcessConfiguration(configName, displayName, isStandalone, modSerNumSrc);
             }
@@ -360,7 +360,7 @@ namespace Xsa.InstConfiguration
         {
             processConfigElement.SetAttribute(TokenKey_ConfigName, _name);
             processConfigElement.SetAttribute(TokenKey_DisplayName, _displayName);
-            if (version > 0)
+            if (version > XsaConfigConstants.Ver_SingleFile)
                 processConfigElement.SetAttribute(TokenKey_ProductFamily, _prodFamily.ToString());
 
             processConfigElement.SetAttribute(TokenKey_HiSlipDev, _hislipDev.ToString());

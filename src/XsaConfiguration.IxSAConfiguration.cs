@@ -205,7 +205,7 @@ namespace Xsa.InstConfiguration
                         return true;
                     }
                     
-                    if (_currentProcess == "N/A")
+                    if (_currentProcess == XsaConfigConstants.NotApplicableConfig)
                     {
                         return true;
                     }
@@ -463,7 +463,7 @@ namespace Xsa.InstConfiguration
                 if (_familyConfigs.ContainsKey(value))
                 {
                     _currentFamily = value;
-                    _currentProcess = "NotAvailableConfig";
+                    _currentProcess = XsaConfigConstants.NotAvailableConfig;
                     foreach (string key in _configs.Keys)
                     {
                         if (_configs[key].ProductFamily == value)
@@ -505,20 +505,20 @@ namespace Xsa.InstConfiguration
                     if (_configs.Count == 0)
                     {
                         RegAndConfigHelper.PostDebugWarning("xSAConfiguration.CurrentProcessConfig", false, "This method invoked before process configs loaded, using a temporary default one.");
-                        if (_defaultConfigName != "NotAvailableConfig")
+                        if (_defaultConfigName != XsaConfigConstants.NotAvailableConfig)
                         {
-                            return new ProcessConfiguration("SingleInstance", string.Empty, _standaloneApp, this.ModelSerialNumberSource);
+                            return new ProcessConfiguration(XsaConfigConstants.SingleInstanceConfigName, string.Empty, _standaloneApp, this.ModelSerialNumberSource);
                         }
                         return null;
                     }
-                    if (_currentProcess == "N/A")
+                    if (_currentProcess == XsaConfigConstants.NotApplicableConfig)
                     {
                         RegAndConfigHelper.PostDebugWarning("xSAConfiguration.CurrentProcessConfig", false, "This method should not be used when current config is N/A");
                         return _configs.Values.ToArray()[0];
                     }
                     if (string.IsNullOrEmpty(_currentProcess) || (!_configs.ContainsKey(_currentProcess)))
                     {
-                        return _configs["SingleInstance"];
+                        return _configs[XsaConfigConstants.SingleInstanceConfigName];
                     }
     
                     return _configs[_currentProcess];
@@ -635,7 +635,7 @@ namespace Xsa.InstConfiguration
         {
             get
             {
-                return _configs.Count > 0 && _defaultConfigName != "NotAvailableConfig";
+                return _configs.Count > 0 && _defaultConfigName != XsaConfigConstants.NotAvailableConfig;
             }
         }
         
@@ -753,7 +753,7 @@ namespace Xsa.InstConfiguration
                 }
                 _isDirty = true;
                 RegAndConfigHelper.ReportDebugStatus(GetType().Name, string.Format("Added process configuration {0}: '{1}'", config.ConfigurationName, config.DisplayName));
-                if (string.IsNullOrEmpty(_defaultConfigName) || ("NotAvailableConfig" == _defaultConfigName))
+                if (string.IsNullOrEmpty(_defaultConfigName) || (XsaConfigConstants.NotAvailableConfig == _defaultConfigName))
                 {
                     this.DefaultConfiguration = config.ConfigurationName;
                     _currentProcess = config.ConfigurationName;
@@ -780,7 +780,7 @@ namespace Xsa.InstConfiguration
                         {
                             if (_configs.Count == 0)
                             {
-                                _currentProcess = "NotAvailableConfig";
+                                _currentProcess = XsaConfigConstants.NotAvailableConfig;
                             }
                             else
                             {
@@ -791,7 +791,7 @@ namespace Xsa.InstConfiguration
                         {
                             if (_configs.Count == 0)
                             {
-                                _defaultConfigName = "NotAvailableConfig";
+                                _defaultConfigName = XsaConfigConstants.NotAvailableConfig;
                             }
                             else
                             {
@@ -845,7 +845,7 @@ namespace Xsa.InstConfiguration
                 {
                     return false;
                 }
-                if (_currentProcess == "N/A")
+                if (_currentProcess == XsaConfigConstants.NotApplicableConfig)
                 {
                     return false;
                 }
@@ -879,7 +879,7 @@ namespace Xsa.InstConfiguration
                     _defaultConfigName = value;
                     this.CheckDefaultConfigEnabled();
                 }
-                if (("NotAvailableConfig" == value) && (_configs.Count == 0))
+                if ((XsaConfigConstants.NotAvailableConfig == value) && (_configs.Count == 0))
                 {
                     _defaultConfigName = value;
                 }
@@ -1080,15 +1080,15 @@ namespace Xsa.InstConfiguration
                 var value2 = value;
                 if(value2==null) 
                 {
-                    value2 = "xSAInstConfig.xml";
+                    value2 = XsaConfigConstants.DefaultInstrumentFilename;
                 }
-                else if (!value2.EndsWith("Config.xml", StringComparison.InvariantCultureIgnoreCase))
+                else if (!value2.EndsWith(XsaConfigConstants.InstrumentFileExt, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    if (value2.EndsWith(".xml", StringComparison.InvariantCultureIgnoreCase))
+                    if (value2.EndsWith(XsaConfigConstants.XmlExt, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        value2 = value2.Replace(".xml", "");
+                        value2 = value2.Replace(XsaConfigConstants.XmlExt, "");
                     }
-                    value2 += "Config.xml";
+                    value2 += XsaConfigConstants.InstrumentFileExt;
                 }
                 if(value2.Equals(_instrumentFilename, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -1397,7 +1397,7 @@ namespace Xsa.InstConfiguration
                 RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, msg, this.GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
                 return false;
             }
-            if (value == "NA00000000")
+            if (value == XsaConfigConstants.NotApplicableSerialNumber)
             {
                 return true;
             }
@@ -1551,11 +1551,11 @@ namespace Xsa.InstConfiguration
             {
                 return false;
             }
-            if (config.ConfigurationName == "N/A")
+            if (config.ConfigurationName == XsaConfigConstants.NotApplicableConfig)
             {
                 return false;
             }
-            if (config.ConfigurationName == "SingleInstance")
+            if (config.ConfigurationName == XsaConfigConstants.SingleInstanceConfigName)
             {
                 return false;
             }
@@ -1707,8 +1707,8 @@ namespace Xsa.InstConfiguration
                         _index = value;
                         HiSLIPDeviceNumber = _index;
                         PhysicsServerPort = 3574 + _index;
-                        SocketPort = 5025 + _index * 100;
-                        TelnetPort = 5023 + _index * 100;
+                        SocketPort = XsaConfigConstants.DefaultSocketPort + _index * 100;
+                        TelnetPort = XsaConfigConstants.DefaultTelnetPort + _index * 100;
                     }
                 }
             }
@@ -1717,8 +1717,8 @@ namespace Xsa.InstConfiguration
             {
                 this.HiSLIPDeviceNumber = index;
                 this.PhysicsServerPort = 3574 + index;
-                this.SocketPort = 5025 + index * 100;
-                this.TelnetPort = 5023 + index * 100;
+                this.SocketPort = XsaConfigConstants.DefaultSocketPort + index * 100;
+                this.TelnetPort = XsaConfigConstants.DefaultTelnetPort + index * 100;
                 this._index = index;
             }
         }

@@ -62,11 +62,11 @@ namespace Xsa.InstConfiguration
         private static XsaConfiguration _theInstance = null;
         private static object _stateLock = new object();
         private static bool _isServiceScpi = false;
-        private string _instrumentFilename = "xSAInstConfig.xml";
+        private string _instrumentFilename = XsaConfigConstants.DefaultInstrumentFilename;
         private ConfigSettings _settings = new ConfigSettings();
         private XsaHostId _ssHostId = new XsaHostId(true, "", "", "");
         private XsaHostId _modelSerNum = new XsaHostId(true, "", "", "");
-        private XsaHostId _defaultModularModSerNum = new XsaHostId(true, "M9290A", "NA00000000", "CXA-m");
+        private XsaHostId _defaultModularModSerNum = new XsaHostId(true, "M9290A", XsaConfigConstants.NotApplicableSerialNumber, "CXA-m");
         private xSAModelSerNumSource _modelSerialNumSource = xSAModelSerNumSource.Host;
         private bool _usesSerialNumber = true;
         private bool _isDirty = true;
@@ -167,9 +167,9 @@ namespace Xsa.InstConfiguration
                 {
                     _currentProcess = currentConfig;
                 }
-                else if (currentConfig == "N/A")
+                else if (currentConfig == XsaConfigConstants.NotApplicableConfig)
                 {
-                    _currentProcess = "N/A";
+                    _currentProcess = XsaConfigConstants.NotApplicableConfig;
                 }
                 else
                 {
@@ -474,10 +474,10 @@ namespace Xsa.InstConfiguration
 
             if ((string.IsNullOrEmpty(_defaultConfigName)) || (!_configs.ContainsKey(_defaultConfigName)))
             {
-                if (_configs.ContainsKey("SingleInstance"))
+                if (_configs.ContainsKey(XsaConfigConstants.SingleInstanceConfigName))
                 {
-                    RegAndConfigHelper.PostDebugWarning(this.GetType().Name + ".ReadConfigFile()", false, string.Format("Could not find process configuration '{0}', using '{1}' as default instead", _defaultConfigName, "SingleInstance"));
-                    _defaultConfigName = "SingleInstance";
+                    RegAndConfigHelper.PostDebugWarning(this.GetType().Name + ".ReadConfigFile()", false, string.Format("Could not find process configuration '{0}', using '{1}' as default instead", _defaultConfigName, XsaConfigConstants.SingleInstanceConfigName));
+                    _defaultConfigName = XsaConfigConstants.SingleInstanceConfigName;
                 }
                 else if (_configs.Count >= 1)
                 {
@@ -507,7 +507,7 @@ namespace Xsa.InstConfiguration
                         _defaultFamilyName = tempFamily;
                     }
                 }
-                else if ("NotAvailableConfig" == _defaultConfigName)
+                else if (XsaConfigConstants.NotAvailableConfig == _defaultConfigName)
                 {
                     if (!ProductNames.ProductFamilyHasAttribute(this.CurrentFamilyConfig.ProductFamily, XFamilyUsage.SingleInstanceUsage))
                     {
@@ -812,9 +812,9 @@ namespace Xsa.InstConfiguration
                 return true;
             }
             
-            if ("NotAvailableConfig" == _defaultConfigName)
+            if (XsaConfigConstants.NotAvailableConfig == _defaultConfigName)
             {
-                RegAndConfigHelper.PostDebugError(GetType().Name + ".ParseProcessConfigurations()", false, string.Format("Default configuration {0} is not valid when process configurations are defined in {1}", "NotAvailableConfig", debugContext));
+                RegAndConfigHelper.PostDebugError(GetType().Name + ".ParseProcessConfigurations()", false, string.Format("Default configuration {0} is not valid when process configurations are defined in {1}", XsaConfigConstants.NotAvailableConfig, debugContext));
                 return false;
             }
             
@@ -870,7 +870,7 @@ namespace Xsa.InstConfiguration
                 if (_isHandheld)
                 {
                     _modelSerNum.ModelNumber = "H90XA";
-                    _modelSerNum.SerialNumber = "NA00000000";
+                    _modelSerNum.SerialNumber = XsaConfigConstants.NotApplicableSerialNumber;
                 }
             }
             else
@@ -961,14 +961,14 @@ namespace Xsa.InstConfiguration
             currentModelSerNumSource = _familyConfigs[currentFamily].ModelSerialNumberSource;
             if (!ProductNames.ProductFamilyHasAttribute(currentFamily, XFamilyUsage.SingleInstanceUsage))
             {
-                _configs.Add("SingleInstance", new ProcessConfiguration("SingleInstance", string.Empty, _standaloneApp, currentFamily));
-                _currentProcess = "SingleInstance";
-                _defaultConfigName = "SingleInstance";
+                _configs.Add(XsaConfigConstants.SingleInstanceConfigName, new ProcessConfiguration(XsaConfigConstants.SingleInstanceConfigName, string.Empty, _standaloneApp, currentFamily));
+                _currentProcess = XsaConfigConstants.SingleInstanceConfigName;
+                _defaultConfigName = XsaConfigConstants.SingleInstanceConfigName;
             }
             else
             {
-                _currentProcess = "NotAvailableConfig";
-                _defaultConfigName = "NotAvailableConfig";
+                _currentProcess = XsaConfigConstants.NotAvailableConfig;
+                _defaultConfigName = XsaConfigConstants.NotAvailableConfig;
             }
             CheckDefaultConfigEnabled();
         }
@@ -1014,13 +1014,13 @@ namespace Xsa.InstConfiguration
                 {
                     argName = _modelSerNum.ModelName;
                 }
-                if (string.IsNullOrEmpty(argName) || argName.Equals("<Default>") || argName.Equals("X-App"))
+                if (string.IsNullOrEmpty(argName) || argName.Equals(XsaConfigConstants.DefaultStandaloneAppName) || argName.Equals("X-App"))
                 {
-                    argName = "DefaultXAppConfig.xml";
+                    argName = XsaConfigConstants.DefaultAppFilename;
                 }
                 else
                 {
-                    argName += ".xml";
+                    argName += XsaConfigConstants.XmlExt;
                 }
                 filepath = System.IO.Path.Combine(folder, _isHandheld ? _instrumentFilename : argName);
                 if (isRead)
@@ -1028,7 +1028,7 @@ namespace Xsa.InstConfiguration
                     string backupFile = GetBackupFilename(filepath);
                     if (!System.IO.File.Exists(filepath) && !System.IO.File.Exists(backupFile))
                     {
-                        filepath = System.IO.Path.Combine(folder, "DefaultXAppConfig.xml");
+                        filepath = System.IO.Path.Combine(folder, XsaConfigConstants.DefaultAppFilename);
                     }
                 }
             }
@@ -1058,13 +1058,13 @@ namespace Xsa.InstConfiguration
                 {
                     argName = _modelSerNum.ModelName;
                 }
-                if (string.IsNullOrEmpty(argName) || argName.Equals("<Default>") || argName.Equals("X-App"))
+                if (string.IsNullOrEmpty(argName) || argName.Equals(XsaConfigConstants.DefaultStandaloneAppName) || argName.Equals("X-App"))
                 {
-                    argName = "DefaultXAppConfig.xml";
+                    argName = XsaConfigConstants.DefaultAppFilename;
                 }
                 else
                 {
-                    argName += ".xml";
+                    argName += XsaConfigConstants.XmlExt;
                 }
                 foreach (string files in System.IO.Directory.GetFiles(folder))
                 {
@@ -1078,7 +1078,7 @@ namespace Xsa.InstConfiguration
                     List<string> backupfiles = GetBackupFilenames(filenames);
                     if ((filenames.Count == 0) && (backupfiles.Count == 0))
                     {
-                        filenames.Add(System.IO.Path.Combine(folder, "DefaultXAppConfig.xml"));
+                        filenames.Add(System.IO.Path.Combine(folder, XsaConfigConstants.DefaultAppFilename));
                     }
                 }
             }
@@ -1152,18 +1152,18 @@ namespace Xsa.InstConfiguration
 
             if (_standaloneApp)
             {
-                standaloneWindowsFolderKeysight = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight\\X Application Series");
-                standaloneWindowsFolderAgilent = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Agilent\\X Application Series");
+                standaloneWindowsFolderKeysight = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), XsaConfigConstants.KeysightXSeriesAppRelativePath);
+                standaloneWindowsFolderAgilent = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), XsaConfigConstants.AgilentXSeriesAppRelativePath);
             }
             else if(Directory.Exists(@"E:\AlignDataStorage"))
             {
-                standaloneWindowsFolderKeysight = Path.GetFullPath(Path.Combine(@"E:\", "Keysight\\Instrument"));
-                standaloneWindowsFolderAgilent = Path.GetFullPath(Path.Combine(@"E:\", "Agilent\\Instrument"));
+                standaloneWindowsFolderKeysight = Path.GetFullPath(Path.Combine(@"E:\", ReadWriteConfig.Keysight_Instrument));
+                standaloneWindowsFolderAgilent = Path.GetFullPath(Path.Combine(@"E:\", ReadWriteConfig.Agilent_Instrument));
             }
             else
             {
-                standaloneWindowsFolderKeysight = Path.GetFullPath(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight\\X-Series Instrument"));
-                standaloneWindowsFolderAgilent = Path.GetFullPath(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Agilent\\X-Series Instrument"));
+                standaloneWindowsFolderKeysight = Path.GetFullPath(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), XsaConfigConstants.KeysightXSeriesInstRelativePath));
+                standaloneWindowsFolderAgilent = Path.GetFullPath(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), XsaConfigConstants.AgilentXSeriesInstRelativePath));
             }
             
             if (Directory.Exists(standaloneWindowsFolderKeysight))
@@ -1217,7 +1217,7 @@ namespace Xsa.InstConfiguration
                 _familyConfigs.Clear();
                 _currentFamily = _isM90XA ? ProductFamilyEnum.FSx : default(ProductFamilyEnum);
                 _currentFamily = _isHandheld ? ProductFamilyEnum.Handheld : _currentFamily;
-                _currentProcess = "SingleInstance";
+                _currentProcess = XsaConfigConstants.SingleInstanceConfigName;
                 
                 _allowMultipleInstance = _isM90XA || _isHandheld;
                 _physicsImplementation = _isHandheld ? PhysicsImplementationEnum.Tuali : PhysicsImplementationEnum.Undefined;
@@ -1233,9 +1233,9 @@ namespace Xsa.InstConfiguration
                 {
                     _currentProcess = currentConfig;
                 }
-                else if(currentConfig == "N/A")
+                else if(currentConfig == XsaConfigConstants.NotApplicableConfig)
                 {
-                    _currentProcess = "N/A";
+                    _currentProcess = XsaConfigConstants.NotApplicableConfig;
                 }
                 else
                 {
@@ -1272,14 +1272,14 @@ namespace Xsa.InstConfiguration
                             }
                             if (!ProductNames.ProductFamilyHasAttribute(_currentFamily, XFamilyUsage.SingleInstanceUsage))
                             {
-                                _configs.Add("SingleInstance", new ProcessConfiguration("SingleInstance", string.Empty, _standaloneApp, _currentFamily));
-                                _currentProcess = "SingleInstance";
-                                _defaultConfigName = "SingleInstance";
+                                _configs.Add(XsaConfigConstants.SingleInstanceConfigName, new ProcessConfiguration(XsaConfigConstants.SingleInstanceConfigName, string.Empty, _standaloneApp, _currentFamily));
+                                _currentProcess = XsaConfigConstants.SingleInstanceConfigName;
+                                _defaultConfigName = XsaConfigConstants.SingleInstanceConfigName;
                             }
                             else
                             {
-                                _currentProcess = "NotAvailableConfig";
-                                _defaultConfigName = "NotAvailableConfig";
+                                _currentProcess = XsaConfigConstants.NotAvailableConfig;
+                                _defaultConfigName = XsaConfigConstants.NotAvailableConfig;
                                 _defaultFamilyName = _currentFamily;
                             }
                         }
@@ -1394,7 +1394,7 @@ namespace Xsa.InstConfiguration
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml("<item><name>XSeriesConfiguration</name></item>");
-            if(file.Version>0)
+            if(file.Version > XsaConfigConstants.Ver_SingleFile)
             {
                 doc.DocumentElement.AppendChild(file.WriteToXmlDoc(doc));
             }
@@ -1406,7 +1406,7 @@ namespace Xsa.InstConfiguration
                 }
                 else
                 {
-                    if (file.Version >= 1)
+                    if (file.Version >= XsaConfigConstants.Ver_ByFamily)
                     {
                         foreach (FamilyConfiguration familyConfig in _familyConfigs.Values)
                         {
@@ -1432,7 +1432,7 @@ namespace Xsa.InstConfiguration
         {
             XmlElement result = configFile.CreateElement(Node_XsaConfiguration);
             
-            if (version == 0)
+            if (version == XsaConfigConstants.Ver_SingleFile)
             {
                 var defaultFamilyConfig = this.GetFamilyConfiguration(this.DefaultFamilyConfiguration) as FamilyConfiguration;
                 var defaultConfig = this.GetConfiguration(this.DefaultConfiguration) as ProcessConfiguration;
