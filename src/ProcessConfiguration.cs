@@ -169,7 +169,7 @@ namespace Xsa.InstConfiguration
             {
                 _physicsConfigName = "Genova";
                 _hostId.Enabled = (modelSerNumSource == xSAModelSerNumSource.Module);
-                string[] strList = _name.Split(new char[1] { '_' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] strList = _name.Split(new char[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
                 if (2 == strList.Length && string.IsNullOrEmpty(HostIdModel) )
                 {
                     if (ProductNames.IsValidModelNumber(strList[0]))

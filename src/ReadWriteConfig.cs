@@ -334,10 +334,10 @@ namespace Xsa.InstConfiguration
                         new XElement("add", new XAttribute("key", e.Key), new XAttribute("value", e.Value)));
                 }
 
-                sections.Add(new XElement(section.Key, adds.Select(entry => entry)));
+                sections.Add(new XElement(section.Key, adds));
             }
 
-            XElement dataNode = new XElement("configuration", sections.Select(entry => entry));
+            XElement dataNode = new XElement("configuration", sections);
 
             _configData = newConfigData;
             _elements = dataNode;
@@ -529,11 +529,10 @@ namespace Xsa.InstConfiguration
                 var elements =
                     from sectionNodes in _elements.Elements(actualSection)
                     from addNodes in sectionNodes.Elements("add")
-                    select new { addNodes, entryNode = addNodes };
+                    select addNodes;
 
                 var filtered = elements
-                  .Where(e => e.entryNode.Attribute("key").Value == key)
-                  .Select(e => e.entryNode);
+                  .Where(e => e.Attribute("key").Value == key);
 
                 if (!filtered.Any())
                 {

@@ -32,7 +32,7 @@ namespace Xsa.InstConfiguration {
         //
         // NOTE: This value is cached for speed
         //
-        private static Keysight.SA.InstConfInterfaces.ProductFamilyEnum _cachedProductFamily = Keysight.SA.InstConfInterfaces.ProductFamilyEnum.EXA;
+        private static ProductFamilyEnum _cachedProductFamily = ProductFamilyEnum.EXA;
         private static bool _productFamilyIsCached = false;
         
         public static System.Diagnostics.TraceSwitch DebugSwitch {

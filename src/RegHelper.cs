@@ -1281,27 +1281,27 @@ namespace Xsa.InstConfiguration
 
         private static string GetHKeyAbbreviation(RegistryHive hive)
         {
-            switch((int)hive)
+            switch(hive)
             {
-                case unchecked((int)RegistryHive.LocalMachine):
+                case RegistryHive.LocalMachine:
                     return "HK_LM";
 
-                case unchecked((int)RegistryHive.CurrentUser):
+                case RegistryHive.CurrentUser:
                     return "HK_CU";
 
-                case unchecked((int)RegistryHive.CurrentConfig):
+                case RegistryHive.CurrentConfig:
                     return "HK_CC";
 
-                case unchecked((int)RegistryHive.ClassesRoot):
+                case RegistryHive.ClassesRoot:
                     return "HK_CR";
 
-                case unchecked((int)RegistryHive.Users):
+                case RegistryHive.Users:
                     return "HK_Users";
 
-                case unchecked((int)RegistryHive.DynData):
+                case RegistryHive.DynData:
                     return "HK_Dyn";
 
-                case unchecked((int)RegistryHive.PerformanceData):
+                case RegistryHive.PerformanceData:
                     return "HK_Perf";
 
                 default:

@@ -81,11 +81,11 @@ namespace Xsa.InstConfiguration
                 lock(_stateLock)
                 {
                     // Default setting takes precedence
-                    if ((!GetMultiInstanceAllowedConstraint()))
+                    if (!GetMultiInstanceAllowedConstraint())
                     {
                         if (value)
                         {
-                            RegAndConfigHelper.PostDebugWarning(this.GetType().Name, false, _modelSerNum.ModelNumber + " never allows multiple instances", this.GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.SettingsConflict));
+                            RegAndConfigHelper.PostDebugWarning(this.GetType().Name, false, _modelSerNum.ModelNumber + " never allows multiple instances", this.GetInstErr(RegAndConfigHelper.PostInstErrorEnum.SettingsConflict));
                             return;
                         }
                     }
@@ -195,7 +195,7 @@ namespace Xsa.InstConfiguration
             {
                 lock(_stateLock)
                 {
-                    if ((!IsControllerSecureStorageInitialized))
+                    if (!IsControllerSecureStorageInitialized)
                     {
                         return false;
                     }
@@ -210,16 +210,16 @@ namespace Xsa.InstConfiguration
                         return true;
                     }
                     
-                    if ((!_configs.ContainsKey(_currentProcess)))
+                    if (!_configs.ContainsKey(_currentProcess))
                     {
                         return true;
                     }
                     ProcessConfiguration c = _configs[_currentProcess];
-                    if ((c == null))
+                    if (c == null)
                     {
                         return true;
                     }
-                    if ((!c.HostIdEnabled))
+                    if (!c.HostIdEnabled)
                     {
                         return true;
                     }
@@ -234,7 +234,7 @@ namespace Xsa.InstConfiguration
             {
                 lock(_stateLock)
                 {
-                    if ((!_simulationCheckDone))
+                    if (!_simulationCheckDone)
                     {
                         try
                         {
@@ -615,7 +615,7 @@ namespace Xsa.InstConfiguration
         {
             lock(_stateLock)
             {
-                if ((!_configs.ContainsKey(configName)))
+                if (!_configs.ContainsKey(configName))
                 {
                     return null;
                 }
@@ -853,7 +853,7 @@ namespace Xsa.InstConfiguration
                 {
                     return false;
                 }
-                if ((!_configs.ContainsKey(_currentProcess)))
+                if (!_configs.ContainsKey(_currentProcess))
                 {
                     return false;
                 }
@@ -891,7 +891,7 @@ namespace Xsa.InstConfiguration
             if ((!string.IsNullOrEmpty(_defaultConfigName)) && _configs.ContainsKey(_defaultConfigName))
             {
                 ProcessConfiguration c = _configs[_defaultConfigName];
-                if ((!c.Enabled))
+                if (!c.Enabled)
                 {
                     try
                     {
@@ -1388,13 +1388,13 @@ namespace Xsa.InstConfiguration
             }
             if (string.IsNullOrEmpty(value))
             {
-                RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, "Serial Number cannot be empty", this.GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
+                RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, "Serial Number cannot be empty", this.GetInstErr(RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
                 return false;
             }
             if (value.Length != 10)
             {
                 string msg = string.Format("Serial Number must be 10 characters (not {0})", value.Length);
-                RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, msg, this.GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
+                RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, msg, this.GetInstErr(RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
                 return false;
             }
             if (value == XsaConfigConstants.NotApplicableSerialNumber)
@@ -1411,7 +1411,7 @@ namespace Xsa.InstConfiguration
             
             if (!(ValidCountryCodes.ContainsKey(countryCode)))
             {
-                RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, string.Format("Serial Number has unknown country code {0}", countryCode), this.GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
+                RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, string.Format("Serial Number has unknown country code {0}", countryCode), this.GetInstErr(RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
                 return false;
             }
 
@@ -1419,11 +1419,11 @@ namespace Xsa.InstConfiguration
             return result;
         }
         
-        internal Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum value)
+        internal RegAndConfigHelper.PostInstErrorEnum GetInstErr(RegAndConfigHelper.PostInstErrorEnum value)
         {
-            if ((!_isServiceScpi))
+            if (!_isServiceScpi)
             {
-                return Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.NoError;
+                return RegAndConfigHelper.PostInstErrorEnum.NoError;
             }
             return value;
         }
@@ -1434,7 +1434,7 @@ namespace Xsa.InstConfiguration
             {
                 if (!Char.IsDigit(remainder[index]))
                 {
-                    RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, "Serial Number must end in all digits", this.GetInstErr(Xsa.InstConfiguration.RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
+                    RegAndConfigHelper.PostDebugWarning(GetType().Name, silent, "Serial Number must end in all digits", this.GetInstErr(RegAndConfigHelper.PostInstErrorEnum.InvalidFormat));
                     return false;
                 }
             }

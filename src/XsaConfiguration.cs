@@ -11,6 +11,7 @@ namespace Xsa.InstConfiguration
     using System.Security.Principal;
     using System.Xml;
     using System.Xml.Linq;
+    using Keysight.SA.Ccl.Pal;
     using Keysight.SA.InstConfInterfaces;
 
     // Top-level persisted configuration information
@@ -163,7 +164,7 @@ namespace Xsa.InstConfiguration
 
             if (!_familyProcessConfigInitialized)
             {
-                if (!string.IsNullOrEmpty((currentConfig)) && _configs.ContainsKey(currentConfig))
+                if (!string.IsNullOrEmpty(currentConfig) && _configs.ContainsKey(currentConfig))
                 {
                     _currentProcess = currentConfig;
                 }
@@ -297,10 +298,10 @@ namespace Xsa.InstConfiguration
         {
             try
             {
-                global::Keysight.SA.Ccl.Pal.SecureStorage.Refresh();
+                SecureStorage.Refresh();
 
                 // 1. Model Number
-                _ssHostId.ModelNumber = global::Keysight.SA.Ccl.Pal.SecureStorage.ModelNumber;
+                _ssHostId.ModelNumber = SecureStorage.ModelNumber;
                 if (_ssHostId.ModelNumber.Equals("NEXTGEN", StringComparison.InvariantCultureIgnoreCase))
                 {
                     _ssHostId.ModelNumber = null;
@@ -308,7 +309,7 @@ namespace Xsa.InstConfiguration
                 }
 
                 // We now know that SecureStorage has been initialized, since the model number is non-null
-                _initializedSecureStorage = global::Keysight.SA.Ccl.Pal.SecureStorage.IsModelNumberValid && global::Keysight.SA.Ccl.Pal.SecureStorage.IsSerialNumberValid;
+                _initializedSecureStorage = SecureStorage.IsModelNumberValid && SecureStorage.IsSerialNumberValid;
             }
             catch (Exception ex)
             {
@@ -326,7 +327,7 @@ namespace Xsa.InstConfiguration
                 try
                 {
                     // 2. Serial Number
-                    _ssHostId.SerialNumber = global::Keysight.SA.Ccl.Pal.SecureStorage.SerialNumber;
+                    _ssHostId.SerialNumber = SecureStorage.SerialNumber;
                 }
                 catch (Exception ex)
                 {
@@ -1229,7 +1230,7 @@ namespace Xsa.InstConfiguration
         {
             if (!_familyProcessConfigInitialized)
             {
-                if (!string.IsNullOrEmpty((currentConfig)) && _configs.ContainsKey(currentConfig))
+                if (!string.IsNullOrEmpty(currentConfig) && _configs.ContainsKey(currentConfig))
                 {
                     _currentProcess = currentConfig;
                 }
