@@ -47,7 +47,7 @@ namespace Xsa.InstConfiguration
             _staticsInitialized = true;
         }
         
-        private bool _intializationComplete = false;
+        private bool _initializationComplete = false;
         
         private string _name;
         private string _displayName;
@@ -96,7 +96,7 @@ namespace Xsa.InstConfiguration
             _hwStatus = cloneFrom._hwStatus;
 
             _defaultPhysicsPath = GetDefaultPhysicsPath(_prodFamily.ToString());
-            _intializationComplete = true;
+            _initializationComplete = true;
         }
 
         internal ProcessConfiguration(string configName, string displayName, bool isStandalone, xSAModelSerNumSource modSerNumSrc)
@@ -185,7 +185,7 @@ namespace Xsa.InstConfiguration
                 }
             }
             _physicsPath = string.Empty;
-            _intializationComplete = true;
+            _initializationComplete = true;
             _chassisNumber = -1;
             _busNumber = -1;
             _deviceNumber = -1;
@@ -469,8 +469,8 @@ namespace Xsa.InstConfiguration
                     this.ModelName = ProductNames.GetModelNameFromModelNumber(value, RegAndConfigHelper.OnProductNameValueAccessError);
                 if (ProductNames.IsReservedModelName(_hostId.ModelName))
                 {
-                    string ModelNumber = ProductNames.GetModelNumberFromModelName(_hostId.ModelName, RegAndConfigHelper.OnProductNameValueAccessError);
-                    if (ModelNumber != value)
+                    string modelNumber = ProductNames.GetModelNumberFromModelName(_hostId.ModelName, RegAndConfigHelper.OnProductNameValueAccessError);
+                    if (modelNumber != value)
                         this.ModelName = ProductNames.GetModelNameFromModelNumber(value, RegAndConfigHelper.OnProductNameValueAccessError);                    
                 }
                 _hostId.ModelNumber = value;
@@ -674,7 +674,7 @@ namespace Xsa.InstConfiguration
             get { return _serverPort; }
             internal set
             {
-                int validServer = XsaConfiguration.ValidPhysicsServerPort(value, this, !_intializationComplete);
+                int validServer = XsaConfiguration.ValidPhysicsServerPort(value, this, !_initializationComplete);
                 if (_serverPort == validServer)
                     return;
                 _serverPort = validServer;
@@ -698,7 +698,7 @@ namespace Xsa.InstConfiguration
             get { return _socketPort;  }
             internal set
             {
-                int validSocket = XsaConfiguration.ValidSocketPort(value, this, !_intializationComplete);
+                int validSocket = XsaConfiguration.ValidSocketPort(value, this, !_initializationComplete);
                 if (_socketPort == validSocket)
                     return;
                 _socketPort = validSocket;
@@ -721,7 +721,7 @@ namespace Xsa.InstConfiguration
             get { return _telnetPort; }
             internal set
             {
-                int validTelnet = XsaConfiguration.ValidTelnetPort(value, this, !_intializationComplete);
+                int validTelnet = XsaConfiguration.ValidTelnetPort(value, this, !_initializationComplete);
                 if (_telnetPort == validTelnet)
                     return;
                 _telnetPort = validTelnet;

@@ -1077,25 +1077,24 @@ namespace Xsa.InstConfiguration
             
             set
             {
-                var value2 = value;
-                if(value2==null) 
+                if(value==null) 
                 {
-                    value2 = XsaConfigConstants.DefaultInstrumentFilename;
+                    value = XsaConfigConstants.DefaultInstrumentFilename;
                 }
-                else if (!value2.EndsWith(XsaConfigConstants.InstrumentFileExt, StringComparison.InvariantCultureIgnoreCase))
+                else if (!value.EndsWith(XsaConfigConstants.InstrumentFileExt, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    if (value2.EndsWith(XsaConfigConstants.XmlExt, StringComparison.InvariantCultureIgnoreCase))
+                    if (value.EndsWith(XsaConfigConstants.XmlExt, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        value2 = value2.Replace(XsaConfigConstants.XmlExt, "");
+                        value = value.Replace(XsaConfigConstants.XmlExt, "");
                     }
-                    value2 += XsaConfigConstants.InstrumentFileExt;
+                    value += XsaConfigConstants.InstrumentFileExt;
                 }
-                if(value2.Equals(_instrumentFilename, StringComparison.InvariantCultureIgnoreCase))
+                if(value.Equals(_instrumentFilename, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return;
                 }
 
-                _instrumentFilename = value2;
+                _instrumentFilename = value;
                 if (_fileMap != null)
                 {
                     _fileMap = new FileMap(GetConfigFilename(false));
@@ -1278,10 +1277,10 @@ namespace Xsa.InstConfiguration
             var occupiedPorts = new SortedSet<int>();
             try
             {
-                var pGlobalPorperties = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
-                IPEndPoint[] tcpStack = pGlobalPorperties.GetActiveTcpListeners();
-                IPEndPoint[] udpStack = pGlobalPorperties.GetActiveUdpListeners();
-                var tcpConnections = pGlobalPorperties.GetActiveTcpConnections();
+                var globalProperties = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
+                IPEndPoint[] tcpStack = globalProperties.GetActiveTcpListeners();
+                IPEndPoint[] udpStack = globalProperties.GetActiveUdpListeners();
+                var tcpConnections = globalProperties.GetActiveTcpConnections();
                 foreach (IPEndPoint endPoint in tcpStack)
                 {
                     occupiedPorts.Add(endPoint.Port);
@@ -1415,8 +1414,7 @@ namespace Xsa.InstConfiguration
                 return false;
             }
 
-            var result = CheckForAllDigits(serialNumber, silent);
-            return result;
+            return CheckForAllDigits(serialNumber, silent);
         }
         
         internal RegAndConfigHelper.PostInstErrorEnum GetInstErr(RegAndConfigHelper.PostInstErrorEnum value)

@@ -1067,11 +1067,11 @@ namespace Xsa.InstConfiguration
                 {
                     argName += XsaConfigConstants.XmlExt;
                 }
-                foreach (string files in System.IO.Directory.GetFiles(folder))
+                foreach (string file in System.IO.Directory.GetFiles(folder))
                 {
-                    if (files.IndexOf(argName) > -1)
+                    if (file.IndexOf(argName) > -1)
                     {
-                        filenames.Add(files);
+                        filenames.Add(file);
                     }
                 }
                 if (isRead)
@@ -1085,29 +1085,29 @@ namespace Xsa.InstConfiguration
             }
             else
             {
-                foreach (string files in System.IO.Directory.GetFiles(folder))
+                foreach (string file in System.IO.Directory.GetFiles(folder))
                 {
-                    if (files.IndexOf(_instrumentFilename) > -1)
+                    if (file.IndexOf(_instrumentFilename) > -1)
                     {
-                        filenames.Add(files);
+                        filenames.Add(file);
                     }
                 }
             }
             if (RegAndConfigHelper.DebugSwitch.TraceInfo)
             {
-                var sb = string.Empty;
+                var names = string.Empty;
                 foreach (string argFilename in filenames)
                 {
-                    if (string.IsNullOrEmpty(sb))
+                    if (string.IsNullOrEmpty(names))
                     {
-                        sb = Path.GetFileNameWithoutExtension(argFilename);
+                        names = Path.GetFileNameWithoutExtension(argFilename);
                     }
                     else
                     {
-                        sb = sb + "," + Path.GetFileNameWithoutExtension(argFilename);
+                        names = names + "," + Path.GetFileNameWithoutExtension(argFilename);
                     }
                 }
-                RegAndConfigHelper.ReportDebugStatus(this.GetType().Name + ".GetConfigFilenames()", string.Format("Config File: {0}", sb));
+                RegAndConfigHelper.ReportDebugStatus(this.GetType().Name + ".GetConfigFilenames()", string.Format("Config File: {0}", names));
             }
             return filenames;
         }
