@@ -6,7 +6,7 @@ namespace Keysight.SA.InstConfInterfaces
     {
         Undefined, UnknownApp, UndefinedProduct, UnsupportedProduct,
         EXA, MXA, PXA, UXA, CXA_x, FSx,
-        VXT = 10,
+        VXT,
         FSX_NoHW, FSW, MXA_X, EXA_Legacy, Smithfield, Shasta, Handheld, XApp, Kiev, AXPXSA, DDPP,
         XSeriesShared, pfVSignalAnalyzer,
         SIGAN, PNA, EMI, WCTS, WCDS, ORACLE, XAPP, BSE, NFA, HANDHELD, RCT
