@@ -170,7 +170,7 @@ namespace Xsa.InstConfiguration
                 = (classWithStatics == null) ? string.Empty : ("class: " + classWithStatics.Name);
 
             RegAndConfigHelper.ReportDebugStatus(
-                string.Format("{0}.{1}", staticClass, callingMethod), msg);
+                string.Format("{0}.{1} {2}", callingMethodClass, callingMethod, staticClass).TrimEnd(), msg);
         }
     }
 }

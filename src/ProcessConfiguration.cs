@@ -10,7 +10,7 @@ namespace Xsa.InstConfiguration
     internal class ProcessConfiguration : IxSAProcessConfiguration, IxSAHostID
     {
         static private bool _staticsInitialized = false;
-        static private string _defaultPhysicsPath = null;
+        private string _defaultPhysicsPath = null;
         static private int _defaultTelnetPort = XsaConfigConstants.DefaultTelnetPort;
         static private int _defaultSocketPort = XsaConfigConstants.DefaultSocketPort;
 
@@ -245,7 +245,7 @@ namespace Xsa.InstConfiguration
 
                 if (string.IsNullOrEmpty(physicsPath) || !Directory.Exists(physicsPath)) // relative path as last resort.
                 {
-                    physicsPath = Path.GetFullPath(System.Environment.CurrentDirectory + "..\\..\\..\\..\\..\\xSA_Physics\\SAHardwareControl\\etc\\");
+                    physicsPath = Path.GetFullPath(Path.Combine(System.Environment.CurrentDirectory, "..\\..\\..\\..\\..\\xSA_Physics\\SAHardwareControl\\etc\\"));
                 }
 
                 if (!Directory.Exists(physicsPath)) // Finally, use the default location if we didn't find something better
@@ -638,7 +638,7 @@ namespace Xsa.InstConfiguration
                     {
                         _physicsPath = XsaConfiguration.Instance.GetConfigFileFolder();                     
                         if ( !Directory.Exists(_physicsPath) ) // failover if something is wrong
-                            _physicsPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                            _physicsPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                     }
                     else
                     {

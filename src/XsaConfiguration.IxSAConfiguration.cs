@@ -1085,7 +1085,7 @@ namespace Xsa.InstConfiguration
                 {
                     if (value.EndsWith(XsaConfigConstants.XmlExt, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        value = value.Replace(XsaConfigConstants.XmlExt, "");
+                        value = value.Substring(0, value.Length - XsaConfigConstants.XmlExt.Length);
                     }
                     value += XsaConfigConstants.InstrumentFileExt;
                 }
@@ -1580,9 +1580,10 @@ namespace Xsa.InstConfiguration
                 System.Xml.XmlDocument mimoDoc = new System.Xml.XmlDocument();
                 System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();
                 settings.IgnoreComments = true;
-                System.Xml.XmlReader reader = System.Xml.XmlReader.Create(filepath, settings);
-                mimoDoc.Load(reader);
-                reader.Close();
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(filepath, settings))
+                {
+                    mimoDoc.Load(reader);
+                }
 
                 var nodeList = mimoDoc.GetElementsByTagName(mimoParam);
                 if (nodeList != null && nodeList[0].InnerText.ToLower() == "true")

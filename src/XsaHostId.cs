@@ -55,7 +55,7 @@ namespace Xsa.InstConfiguration
                 if (_modelNum != newModelNum)
                 {
                     changeMsg.AppendFormat("model from '{0}' to '{1}'", _modelNum, newModelNum);
-                    _modelNum = newModelNum;
+                    ModelNumber = newModelNum;
                 }
                 if (_serialNumber != newSerNum)
                 {

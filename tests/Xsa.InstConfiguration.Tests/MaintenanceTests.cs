@@ -113,9 +113,12 @@ public class MaintenanceTests
                 "<xSAProcessConfiguration ConfigName='One' ProdFamily='CXA_x' ChassisNumber='1' SlotNumber='2' ModelNum='M9290A' SerNum='MY00000001' />" +
                 "<xSAProcessConfiguration ConfigName='Two' ProdFamily='CXA_x' ChassisNumber='1' SlotNumber='7' SocketPort='6000' ModelNum='M9290A' SerNum='MY00000002' />");
             string mimo = Path.Combine(host.Load().GetConfigFileFolder(), "MimoConfig.xml");
-            File.WriteAllText(mimo, "<MIMO><MIMOModeFlag>true</MIMOModeFlag></MIMO>");
+            File.WriteAllText(mimo, "<MIMO><MIMOModeFlag>true");
             try
             {
+                InstConfigStaticResetter.Reset();
+                Assert.False(Open(host).UseSlotBasedPorts);
+                File.WriteAllText(mimo, "<MIMO><MIMOModeFlag>true</MIMOModeFlag></MIMO>");
                 InstConfigStaticResetter.Reset();
                 xSAConfigTest config = Open(host);
                 Assert.True(config.UseSlotBasedPorts);
@@ -234,6 +237,53 @@ public class MaintenanceTests
     }
 
     [Fact]
+    public void ChangingAModuleHostIdLooksUpTheNewModelName()
+    {
+        using (var host = new TestHost("PCSERNO", "US00000001"))
+        {
+            host.WriteModuleHostFile("Cxa",
+                "<xSAProcessConfiguration ConfigName='Cxa' ProdFamily='CXA_x' ModelNum='M9290A' SerNum='MY12345678' />");
+            IProcessConfigMaintenance cxa = Open(host).Configs["Cxa"];
+            Assert.Equal("CXA-m", cxa.ModelName);
+
+            cxa.HostId = "M9420A,MY00000009";
+
+            Assert.Equal("M9420A,MY00000009", cxa.HostId);
+            Assert.Equal("VXT", cxa.ModelName);
+        }
+    }
+
+    [Fact]
+    public void PhysicsPathComesFromItsOwnFamilysRegistryEntryElseBesideTheWorkingFolder()
+    {
+        using (var host = new TestHost(Pxa, PxaSerial))
+        {
+            TestHost.SetRegistry(@"SOFTWARE\Keysight\SA\Physics", "HardwarePath", host.PathOf("sa"));
+            TestHost.SetRegistry(@"SOFTWARE\Keysight\MTRX\Physics", "HardwarePath", host.PathOf("mtrx"));
+            xSAConfigTest config = Open(host);
+            config.AddFamilyConfig(ProductFamilyEnum.EXA);
+            config.AddConfig("Exa", ProductFamilyEnum.EXA);
+
+            Assert.Equal(host.PathOf("sa"), config.Configs["SingleInstance"].PhysicsPath);
+            Assert.Equal(host.PathOf("mtrx"), config.Configs["Exa"].PhysicsPath);
+        }
+        string workingFolder = Environment.CurrentDirectory;
+        using (var host = new TestHost(Pxa, PxaSerial))
+        {
+            string physics = Directory.CreateDirectory(host.PathOf("xSA_Physics/SAHardwareControl/etc")).FullName;
+            Environment.CurrentDirectory = Directory.CreateDirectory(host.PathOf("1/2/3/4/5")).FullName;
+            try
+            {
+                Assert.Equal(physics, Open(host).Configs["SingleInstance"].PhysicsPath.TrimEnd('/'));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingFolder;
+            }
+        }
+    }
+
+    [Fact]
     public void SerialNumberRules()
     {
         using (var host = new TestHost(Pxa, PxaSerial))
@@ -316,6 +366,8 @@ public class MaintenanceTests
             config.InstrumentFilename = host.PathOf("Bench.xml");
             Assert.Equal("BenchConfig.xml", config.FileMapping.FindSystemFile().Filename);
             Assert.Equal("BenchConfig.xml", Path.GetFileName(config.InstrumentFilename));
+            config.InstrumentFilename = host.PathOf("Lab.XML");
+            Assert.Equal("LabConfig.xml", Path.GetFileName(config.InstrumentFilename));
 
             config.IsStandaloneApp = true;
             Assert.True(config.IsStandaloneApp);

@@ -295,12 +295,13 @@ public class SettingsTests
     private class Recorder : IRacHelper
     {
         public readonly System.Collections.Generic.List<string> Calls = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> Segments = new System.Collections.Generic.List<string>();
         public TraceSwitch DebugSwitch { get; } = new TraceSwitch("Recorder", "test", "Off");
         public void OnProductNameValueAccessError(string unknownMsg) { Calls.Add("name: " + unknownMsg); }
         public void PostDebugWarning(string codeSegment, string msg, RegAndConfigHelper.PostInstErrorEnum postInstError) { Calls.Add("warning: " + msg); }
         public void PostDebugError(string codeSegment, string msg, RegAndConfigHelper.PostInstErrorEnum postInstError) { Calls.Add("error: " + msg); }
         public void PostDebugException(string codeSegment, string msg, Exception ex, bool assert, RegAndConfigHelper.PostInstErrorEnum postInstError) { Calls.Add("exception: " + msg); }
-        public void ReportDebugStatus(string codeSegment, string msg) { Calls.Add("status: " + msg); }
+        public void ReportDebugStatus(string codeSegment, string msg) { Calls.Add("status: " + msg); Segments.Add(codeSegment); }
     }
 
     [Fact]
@@ -339,8 +340,11 @@ public class SettingsTests
         {
             host.Load();
             Assert.Equal(ProductFamilyEnum.PXA, RegAndConfigHelper.GetProductFamily());
+            var recorder = new Recorder();
+            RegAndConfigHelper.Implementation = recorder;
 
             InstConfigStaticResetter.Reset();
+            Assert.Contains("InstConfigStaticResetter.Reset()", recorder.Segments);
             Assert.False(xSAConfigMaintenance.IsLoaded);
             TestHost.Program("N9020A", "US12345678");
 
